@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -38,6 +39,7 @@ namespace ProgramGuncelleme
 
         private async void buttonBaslat_Click(object sender, EventArgs e)
         {
+            bool listeAcikti = comboGuncellemeTipi.Enabled;
             buttonBaslat.Enabled = false;
             comboGuncellemeTipi.Enabled = false;
             progressBar1.Value = 0;
@@ -49,7 +51,7 @@ namespace ProgramGuncelleme
             finally
             {
                 buttonBaslat.Enabled = true;
-                comboGuncellemeTipi.Enabled = true;
+                comboGuncellemeTipi.Enabled = listeAcikti;
             }
         }
 
@@ -69,8 +71,8 @@ namespace ProgramGuncelleme
             }
 
             string url = comboGuncellemeTipi.SelectedIndex == 0
-                ? "https://files.example/Erp/Update%20Mini.zip"
-                : "https://files.example/Erp/Update.zip";
+                ? ConfigurationManager.AppSettings["GuncellemeAdresi"] + "Update%20Mini.zip"
+                : ConfigurationManager.AppSettings["GuncellemeAdresi"] + "Update.zip";
 
             string zipFileName = Uri.UnescapeDataString(Path.GetFileName(new Uri(url).LocalPath));
             string zipFilePath = Path.Combine(UpdateFolderPath, zipFileName);
