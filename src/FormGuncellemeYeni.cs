@@ -453,7 +453,9 @@ namespace ProgramGuncelleme
                 }
             }
 
-            return !FindQuantumErpProcesses().Any();
+            var kalanlar = FindQuantumErpProcesses().ToList();
+            kalanlar.ForEach(p => p.Dispose());
+            return kalanlar.Count == 0;
         }
 
         protected override void Dispose(bool disposing)
