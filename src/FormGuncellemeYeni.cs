@@ -432,7 +432,6 @@ namespace ProgramGuncelleme
 
         private bool TryKillProcesses(System.Collections.Generic.IEnumerable<Process> processes)
         {
-            bool tamam = true;
             foreach (var p in processes)
             {
                 try
@@ -445,7 +444,7 @@ namespace ProgramGuncelleme
                 }
                 catch
                 {
-                    tamam = false;
+                    // Kapanmayan süreç aşağıda yeniden aranır
                 }
                 finally
                 {
