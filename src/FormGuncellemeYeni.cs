@@ -171,7 +171,7 @@ namespace ProgramGuncelleme
                         byte[] buffer = new byte[262144];
                         int okunan;
                         long toplamOkunan = 0;
-                        var sw = System.Diagnostics.Stopwatch.StartNew();
+                        var sw = Stopwatch.StartNew();
                         while ((okunan = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                         {
                             await fileStream.WriteAsync(buffer, 0, okunan);
@@ -430,7 +430,7 @@ namespace ProgramGuncelleme
             }
         }
 
-        private bool TryKillProcesses(System.Collections.Generic.IEnumerable<Process> processes)
+        private bool TryKillProcesses(IEnumerable<Process> processes)
         {
             foreach (var p in processes)
             {
